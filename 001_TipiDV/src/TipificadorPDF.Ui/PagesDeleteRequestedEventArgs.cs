@@ -1,0 +1,6 @@
+namespace TipificadorPDF.Ui;
+
+internal sealed class PagesDeleteRequestedEventArgs : EventArgs
+{
+    public required IReadOnlyList<Guid> PageIds { get; init; }
+}
