@@ -525,7 +525,8 @@ public sealed class MainForm : Form
         foreach (var id in e.PageIds)
             _selectedPageIds.Add(id);
 
-        using var menu = new ContextMenuStrip();
+        var menu = new ContextMenuStrip();
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         menu.Font = Font;
 
         var typeMenu = new ToolStripMenuItem("Tipificar como");

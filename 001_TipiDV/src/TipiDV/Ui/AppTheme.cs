@@ -120,10 +120,10 @@ internal static class AppTheme
         form.Font = new Font("Segoe UI", 9.5f);
     }
 
-    public static void StyleLabel(Label label, bool muted = false, bool field = false)
+    public static void StyleLabel(Label label, bool muted = false, bool field = false, bool accent = false)
     {
-        label.ForeColor = field ? LabelField : muted ? TextMuted : TextPrimary;
-        label.Font = new Font("Segoe UI", field ? 9.5f : 9.25f, field ? FontStyle.Bold : FontStyle.Regular);
+        label.ForeColor = accent ? PrimaryDark : field ? LabelField : muted ? TextMuted : TextPrimary;
+        label.Font = new Font("Segoe UI", field || accent ? 9.5f : 9.25f, field || accent ? FontStyle.Bold : FontStyle.Regular);
     }
 
     public static void StyleCheckBox(CheckBox checkBox)

@@ -12,6 +12,23 @@ internal sealed class ColorSwatchPicker : UserControl
 
     public Color SwatchColor { get; private set; }
 
+    public ColorSwatchPicker()
+    {
+        _swatch = new Panel { Width = 40, Height = 26, Margin = new Padding(0, 6, 8, 0), Cursor = Cursors.Hand };
+        _pick = new Button { Text = "Elegir color…" };
+        AppTheme.StyleCompactButton(_pick, AppTheme.ButtonStyle.Secondary, 110, 38);
+        _swatch.Paint += PaintSwatch;
+        _swatch.Click += PickClicked;
+        _pick.Click += PickClicked;
+
+        var row = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
+        row.Controls.Add(_swatch);
+        row.Controls.Add(_pick);
+        Controls.Add(row);
+        Size = new Size(170, 40);
+        Margin = new Padding(12, 0, 0, 0);
+    }
+
     public void SetColor(Color color)
     {
         SwatchColor = color;

@@ -39,7 +39,8 @@ public sealed class PdfRenderService
         var options = new RenderOptions(
             Dpi: 120,
             Width: width,
-            WithAnnotations: true);
+            WithAnnotations: true,
+            WithAspectRatio: true);
 
         using var bitmap = Conversion.ToImage(bytes, Index.FromStart(pageNumber - 1), options: options);
         using var data = bitmap.Encode(SKEncodedImageFormat.Png, 90);

@@ -236,6 +236,7 @@ public sealed class SettingsForm : Form
 
         right.Controls.Add(footer);
         right.Controls.Add(editorCard);
+        editorCard.BringToFront();
 
         Controls.Add(right);
         Controls.Add(left);
