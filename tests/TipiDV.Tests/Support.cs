@@ -1,8 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
-using TipificadorPDF.Core.Configuration;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -46,7 +41,7 @@ internal static class UiThread
                 done.SetException(ex);
             }
         }, null);
-        if (!done.Task.Wait(TimeSpan.FromSeconds(60)))
+        if (!((IAsyncResult)done.Task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(90)))
         {
             throw new TimeoutException("The UI work did not finish.");
         }

@@ -10,7 +10,7 @@ internal sealed class DialogDriver : IDisposable
 {
     private readonly Queue<(Func<Form, bool> Match, Action<Form> Act)> _steps = new();
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
-    private bool _acting;
+    private Exception? _error;
 
     public DialogDriver()
     {
@@ -23,7 +23,7 @@ internal sealed class DialogDriver : IDisposable
     public bool Done => _steps.Count == 0;
 
     public DialogDriver On<TForm>(Action<TForm> act) where TForm : Form =>
-        Add(f => f is TForm, f => act((TForm)f));
+        Add(f => f is TForm && f.Modal, f => act((TForm)f));
 
     /// <summary>A message box (Mono's MessageBoxForm), answered with <paramref name="answer"/>.</summary>
     public DialogDriver Message(DialogResult answer) =>
@@ -37,7 +37,7 @@ internal sealed class DialogDriver : IDisposable
 
     private void Tick()
     {
-        if (_acting || _steps.Count == 0)
+        if (_steps.Count == 0)
         {
             return;
         }
@@ -51,14 +51,13 @@ internal sealed class DialogDriver : IDisposable
 
         _steps.Dequeue();
         Seen.Add(DialogText(form));
-        _acting = true;
         try
         {
             act(form);
         }
-        finally
+        catch (Exception ex)
         {
-            _acting = false;
+            _error ??= ex;
         }
     }
 
@@ -74,6 +73,10 @@ internal sealed class DialogDriver : IDisposable
     {
         _timer.Stop();
         _timer.Dispose();
+        if (_error is not null)
+        {
+            throw new InvalidOperationException("A dialog step failed.", _error);
+        }
     }
 }
 
@@ -83,7 +86,8 @@ internal static class Ui
         (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
 
     public static object? Call(object target, string name, params object?[] arguments) =>
-        target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, arguments);
+        target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
+            .First(m => m.Name == name && m.GetParameters().Length == arguments.Length).Invoke(target, arguments);
 
     public static Task CallAsync(object target, string name, params object?[] arguments) =>
         (Task)Call(target, name, arguments)!;
