@@ -102,8 +102,14 @@ public class MainFormTests
         Assert.Equal(2, pages.Count);
         Assert.Contains("1 página(s) sin tipificar", driver.Seen[2]);
 
-        // "Procesar" writes one PDF per type into the prefix folder.
+        // "Procesar" asks for the prefix, then writes one PDF per type into the prefix folder.
         driver.On<ExportDialogForm>(f =>
+            {
+                Ui.Field<TextBox>(f, "_prefix").Text = " ";
+                f.AcceptButton!.PerformClick();
+            })
+            .Message(DialogResult.OK)
+            .On<ExportDialogForm>(f =>
             {
                 Ui.Field<TextBox>(f, "_prefix").Text = "FE-100";
                 Ui.Field<TextBox>(f, "_outputFolder").Text = _folder;

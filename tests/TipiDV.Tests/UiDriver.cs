@@ -51,14 +51,18 @@ internal sealed class DialogDriver : IDisposable
 
         _steps.Dequeue();
         Seen.Add(DialogText(form));
-        try
+        // Mono does not tick a timer again while its handler runs: act from the message loop instead.
+        form.BeginInvoke(new Action(() =>
         {
-            act(form);
-        }
-        catch (Exception ex)
-        {
-            _error ??= ex;
-        }
+            try
+            {
+                act(form);
+            }
+            catch (Exception ex)
+            {
+                _error ??= ex;
+            }
+        }));
     }
 
     /// <summary>The form's title and, for a message box, its message.</summary>

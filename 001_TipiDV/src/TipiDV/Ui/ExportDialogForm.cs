@@ -83,7 +83,7 @@ internal sealed class ExportDialogForm : Form
             Height = 52,
             Padding = new Padding(0, 10, 0, 0),
         };
-        var ok = new Button { Text = "Guardar", DialogResult = DialogResult.OK, Width = 120, Height = 36 };
+        var ok = new Button { Text = "Guardar", Width = 120, Height = 36 };
         var cancel = new Button { Text = "Cancelar", DialogResult = DialogResult.Cancel, Width = 120, Height = 36 };
         AppTheme.StyleButton(ok, AppTheme.ButtonStyle.Accent);
         AppTheme.StyleButton(cancel, AppTheme.ButtonStyle.Secondary);
@@ -133,7 +133,10 @@ internal sealed class ExportDialogForm : Form
                 MessageBox.Show(this, "Seleccione una carpeta de salida.", "Validación",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 DialogResult = DialogResult.None;
+                return;
             }
+
+            DialogResult = DialogResult.OK;
         };
     }
 

@@ -214,7 +214,7 @@ public sealed class SettingsForm : Form
             Padding = new Padding(0, 10, 0, 0),
             BackColor = AppTheme.Background,
         };
-        var ok = new Button { Text = "Guardar cambios", DialogResult = DialogResult.OK, Width = 140, Height = 38 };
+        var ok = new Button { Text = "Guardar cambios", Width = 140, Height = 38 };
         var cancel = new Button { Text = "Cancelar", DialogResult = DialogResult.Cancel, Width = 100, Height = 38 };
         var restorePlantilla = new Button { Text = "Restaurar plantilla", Width = 160, Height = 38 };
         AppTheme.StyleButton(ok, AppTheme.ButtonStyle.Accent);
@@ -268,9 +268,9 @@ public sealed class SettingsForm : Form
 
         ok.Click += (_, _) =>
         {
-            if (!TrySave())
+            if (TrySave())
             {
-                DialogResult = DialogResult.None;
+                DialogResult = DialogResult.OK;
             }
         };
     }
@@ -368,7 +368,6 @@ public sealed class SettingsForm : Form
             MergePages = true,
         };
         ResultSettings.DocumentTypes.Add(type);
-        _editingTypeId = type.Id;
         RefreshList();
         _list.SelectedItem = type;
         LoadSelectedType();
