@@ -22,8 +22,8 @@ internal sealed class DialogDriver : IDisposable
 
     public bool Done => _steps.Count == 0;
 
-    public DialogDriver On<TForm>(Action<TForm> act) where TForm : Form =>
-        Add(f => f is TForm && f.Modal, f => act((TForm)f));
+    public DialogDriver On<TForm>(Action<TForm> act, Func<TForm, bool>? ready = null) where TForm : Form =>
+        Add(f => f is TForm form && f.Modal && (ready is null || ready(form)), f => act((TForm)f));
 
     /// <summary>A message box (Mono's MessageBoxForm), answered with <paramref name="answer"/>.</summary>
     public DialogDriver Message(DialogResult answer) =>
