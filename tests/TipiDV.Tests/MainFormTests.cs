@@ -120,6 +120,12 @@ public class MainFormTests
         await Ui.WaitUntil(() => driver.Done && Ui.Find<Button>(form, "Procesar").Enabled);
         Assert.Equal(["HEV.pdf"], Directory.GetFiles(Path.Combine(_folder, "FE-100")).Select(Path.GetFileName));
         Assert.Equal("FE-100", new SettingsStore().Load().LastInvoicePrefix);
+
+        driver.Message(DialogResult.Yes);
+        Ui.Find<Button>(form, "Limpiar y empezar").PerformClick();
+        Assert.Empty(pages);
+        Assert.Empty(Ui.Field<List<PageItem>>(thumbnails, "_pages"));
+        Assert.False(Ui.Field<ZoomablePreview>(form, "_preview").HasImage);
         form.Close();
     });
 }

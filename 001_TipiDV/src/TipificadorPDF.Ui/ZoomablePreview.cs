@@ -92,11 +92,8 @@ internal sealed class ZoomablePreview : Control
         }
     }
 
-    protected override void OnMouseEnter(EventArgs e)
-    {
-        base.OnMouseEnter(e);
-        Focus();
-    }
+    protected override bool IsInputKey(Keys keyData) =>
+        keyData is Keys.Left or Keys.Right or Keys.Up or Keys.Down || base.IsInputKey(keyData);
 
     protected override void OnMouseWheel(MouseEventArgs e)
     {
@@ -107,6 +104,7 @@ internal sealed class ZoomablePreview : Control
     protected override void OnMouseDown(MouseEventArgs e)
     {
         base.OnMouseDown(e);
+        Focus();
         if (e.Button == MouseButtons.Left)
         {
             _dragStart = e.Location;
