@@ -51,12 +51,7 @@ internal sealed class ThumbnailPanel : Panel
         _pages.Clear();
         _pages.AddRange(pages.OrderBy(p => p.LoadOrder));
         var ids = _pages.Select(p => p.Id).ToHashSet();
-        foreach (var id in _images.Keys.Where(id => !ids.Contains(id)).ToList())
-        {
-            _images[id].Dispose();
-            _images.Remove(id);
-        }
-
+        RefreshPageImages(_images.Keys.Where(id => !ids.Contains(id)).ToList());
         _selected.RemoveWhere(id => !ids.Contains(id));
         _focusId = focusId is { } focus && ids.Contains(focus) ? focus : null;
         if (_focusId is null)
@@ -106,15 +101,13 @@ internal sealed class ThumbnailPanel : Panel
     }
 
     /// <summary>Posición de la miniatura en el área visible (descontando el desplazamiento).</summary>
-    internal Rectangle TileBounds(int index)
-    {
-        var columns = Math.Max(1, (ClientSize.Width - TileGap) / (TileWidth + TileGap));
-        return new Rectangle(
-            TileGap + index % columns * (TileWidth + TileGap) + AutoScrollPosition.X,
-            TileGap + index / columns * (TileHeight + TileGap) + AutoScrollPosition.Y,
-            TileWidth,
-            TileHeight);
-    }
+    internal Rectangle TileBounds(int index) => new(
+        TileGap + index % Columns * (TileWidth + TileGap) + AutoScrollPosition.X,
+        TileGap + index / Columns * (TileHeight + TileGap) + AutoScrollPosition.Y,
+        TileWidth,
+        TileHeight);
+
+    private int Columns => Math.Max(1, (ClientSize.Width - TileGap) / (TileWidth + TileGap));
 
     private static Rectangle DeleteBounds(Rectangle tile) =>
         new(tile.Right - DeleteSize - 4, tile.Top + 4, DeleteSize, DeleteSize);
@@ -296,8 +289,7 @@ internal sealed class ThumbnailPanel : Panel
 
     private void UpdateScrollSize()
     {
-        var columns = Math.Max(1, (ClientSize.Width - TileGap) / (TileWidth + TileGap));
-        var rows = (_pages.Count + columns - 1) / columns;
+        var rows = (_pages.Count + Columns - 1) / Columns;
         AutoScrollMinSize = new Size(0, TileGap + rows * (TileHeight + TileGap));
     }
 
