@@ -103,7 +103,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void Export_SplitsByMaximumMegabytes_AndZeroMeansOneFile()
+    public void Export_SplitsByMaximumMegabytes_CountingEachPageAsItsShareOfTheFile_AndZeroMeansOneFile()
     {
         var big = TestFiles.Pdf(_folder, "big.pdf", [300, 310], padding: 700_000);
         var other = TestFiles.Pdf(_folder, "other.pdf", [320], padding: 700_000);
@@ -113,7 +113,8 @@ public class CoreTests
         var split = new PdfExportService().Export(pages, [type], _folder, "split", 1);
         var whole = new PdfExportService().Export(pages, [type], _folder, "whole", 0);
 
-        Assert.Equal(["FEV_1.pdf", "FEV_2.pdf", "FEV_3.pdf"], split.CreatedFiles.Select(Path.GetFileName));
+        Assert.Equal(["FEV_1.pdf", "FEV_2.pdf"], split.CreatedFiles.Select(Path.GetFileName));
+        Assert.Equal([300, 310], PageWidths(split.CreatedFiles[0]));
         Assert.Equal(["FEV.pdf"], whole.CreatedFiles.Select(Path.GetFileName));
         Assert.Equal([300, 310, 320], PageWidths(whole.CreatedFiles[0]));
     }

@@ -87,10 +87,17 @@ public sealed class PdfExportService
         var chunks = new List<List<PageItem>>();
         var current = new List<PageItem>();
         var currentSize = 0L;
+        var pageCounts = new Dictionary<string, int>();
 
         foreach (var page in pages)
         {
-            var pageSize = new FileInfo(page.SourcePath).Length;
+            if (!pageCounts.TryGetValue(page.SourcePath, out var pageCount))
+            {
+                using var source = PdfReader.Open(page.SourcePath, PdfDocumentOpenMode.Import);
+                pageCounts[page.SourcePath] = pageCount = source.PageCount;
+            }
+
+            var pageSize = new FileInfo(page.SourcePath).Length / pageCount;
             if (current.Count > 0 && currentSize + pageSize > maxBytes)
             {
                 chunks.Add(current);
