@@ -87,17 +87,16 @@ public sealed class PdfExportService
         var chunks = new List<List<PageItem>>();
         var current = new List<PageItem>();
         var currentSize = 0L;
-        var pageCounts = new Dictionary<string, int>();
+        var pageSizes = new Dictionary<string, long>();
 
         foreach (var page in pages)
         {
-            if (!pageCounts.TryGetValue(page.SourcePath, out var pageCount))
+            if (!pageSizes.TryGetValue(page.SourcePath, out var pageSize))
             {
                 using var source = PdfReader.Open(page.SourcePath, PdfDocumentOpenMode.Import);
-                pageCounts[page.SourcePath] = pageCount = source.PageCount;
+                pageSizes[page.SourcePath] = pageSize = new FileInfo(page.SourcePath).Length / source.PageCount;
             }
 
-            var pageSize = new FileInfo(page.SourcePath).Length / pageCount;
             if (current.Count > 0 && currentSize + pageSize > maxBytes)
             {
                 chunks.Add(current);
