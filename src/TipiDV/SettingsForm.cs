@@ -441,9 +441,9 @@ public sealed class SettingsForm : Form
     {
         var confirm = MessageBox.Show(
             this,
-            $"¿Restaurar la plantilla oficial del hospital (jun 2026)?\n\n" +
-            $"Se reemplazarán todas las tipificaciones por las {15} de la tabla " +
-            $"(código, significado completo, color y todas activas).",
+            "¿Restaurar la plantilla oficial del hospital (jun 2026)?\n\n" +
+            $"Se reemplazarán todas las tipificaciones por las {DefaultDocumentTypes.TemplateItemCount} de la tabla " +
+            "(código, significado completo, color y todas activas).",
             "Restaurar plantilla",
             MessageBoxButtons.YesNo,
             MessageBoxIcon.Warning);
@@ -463,7 +463,7 @@ public sealed class SettingsForm : Form
 
         MessageBox.Show(
             this,
-            $"Plantilla restaurada y guardada ({15} tipos, todos activos).",
+            $"Plantilla restaurada y guardada ({DefaultDocumentTypes.TemplateItemCount} tipos, todos activos).",
             "Restaurar plantilla",
             MessageBoxButtons.OK,
             MessageBoxIcon.Information);
