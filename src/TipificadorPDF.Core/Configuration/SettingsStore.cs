@@ -69,17 +69,17 @@ public sealed class SettingsStore
         if (File.Exists(targetFile))
             return;
 
-        foreach (var legacyDir in new[]
+        foreach (var legacyFile in new[]
                  {
                      Path.Combine(AppPaths.InstalledSettingsDirectory, "settings.json"),
                      Path.Combine(AppPaths.LegacySettingsDirectory, "settings.json")
                  })
         {
-            if (!File.Exists(legacyDir))
+            if (!File.Exists(legacyFile))
                 continue;
 
             Directory.CreateDirectory(SettingsDirectory);
-            File.Copy(legacyDir, targetFile, overwrite: false);
+            File.Copy(legacyFile, targetFile, overwrite: false);
             return;
         }
     }
