@@ -26,7 +26,7 @@ public sealed class PdfExportService
             .GroupBy(p => p.TypeId!)
             .Select(g => new
             {
-                Type = typeById.GetValueOrDefault(g.Key!),
+                Type = typeById.GetValueOrDefault(g.Key),
                 Pages = g.OrderBy(p => p.LoadOrder).ToList()
             })
             .Where(x => x.Type is not null)
