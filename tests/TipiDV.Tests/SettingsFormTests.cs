@@ -35,12 +35,14 @@ public class SettingsFormTests
             Ui.Field<CheckBox>(f, "_mergePages").Checked = false;
             Ui.Field<Button>(Ui.Field<ColorSwatchPicker>(f, "_colorPicker"), "_pick").PerformClick();
         });
-        ColorChosen(driver, Color.FromArgb(10, 20, 30)).On<SettingsForm>(f =>
+        // Mono's colour dialog runs its loop on a while after it closes: the next step waits for the chosen colour.
+        var chosen = Color.FromArgb(10, 20, 30);
+        ColorChosen(driver, chosen).On<SettingsForm>(f =>
         {
             Ui.Find<Button>(f, "▲").PerformClick();
             Ui.Field<TypificationListBox>(f, "_list").SelectedIndex = 0;
             Ui.Find<Button>(f, "Eliminar").PerformClick();
-        }).Message(DialogResult.Yes).On<SettingsForm>(f =>
+        }, f => Ui.Field<ColorSwatchPicker>(f, "_colorPicker").SwatchColor == chosen).Message(DialogResult.Yes).On<SettingsForm>(f =>
         {
             Ui.Field<TextBox>(f, "_outputFolder").Text = "/srv/salida";
             Ui.Find<Button>(f, "Guardar cambios").PerformClick();
