@@ -41,6 +41,19 @@ public class SettingsStoreTests
     }
 
     [Fact]
+    public void Load_KeepsAFileThatIsNotJson_BesideTheDefaults()
+    {
+        File.Delete(SettingsStore.SettingsFilePath + ".bak");
+        Directory.CreateDirectory(SettingsStore.SettingsDirectory);
+        File.WriteAllText(SettingsStore.SettingsFilePath, "{ \"lastInvoicePrefix\": ");
+
+        var settings = new SettingsStore().Load();
+
+        Assert.Equal(DefaultDocumentTypes.TemplateItemCount, settings.DocumentTypes.Count);
+        Assert.Equal("{ \"lastInvoicePrefix\": ", File.ReadAllText(SettingsStore.SettingsFilePath + ".bak"));
+    }
+
+    [Fact]
     public void RestoreTemplate_PutsBackTheFifteenTypes_AndSavesThem()
     {
         var store = new SettingsStore();

@@ -44,6 +44,12 @@ public sealed class SettingsStore
                 .ToList();
             return settings;
         }
+        catch (JsonException)
+        {
+            // Se conserva el archivo ilegible: el próximo guardado lo reemplaza con los valores por defecto.
+            File.Copy(SettingsFilePath, SettingsFilePath + ".bak", overwrite: true);
+            return new AppSettings();
+        }
         catch
         {
             return new AppSettings();
