@@ -647,7 +647,7 @@ public sealed class MainForm : Form
         List<PageItem> loaded;
         try
         {
-            loaded = _loadService.LoadFiles(dialog.FileNames, _pages.Count).ToList();
+            loaded = _loadService.LoadFiles(dialog.FileNames, NextLoadOrder).ToList();
         }
         catch (Exception ex)
         {
@@ -691,7 +691,7 @@ public sealed class MainForm : Form
         {
             await foreach (var path in _scannerService.ScanToTempPdfPathsAsync(device, scanOptions))
             {
-                var loaded = _loadService.LoadFiles([path], _pages.Count).ToList();
+                var loaded = _loadService.LoadFiles([path], NextLoadOrder).ToList();
                 if (loaded.Count == 0)
                     continue;
 
@@ -759,6 +759,13 @@ public sealed class MainForm : Form
             foreach (var page in loaded)
                 _pages.Remove(page);
 
+            if (loaded.Any(p => p.Id == _focusPageId))
+            {
+                _focusPageId = null;
+                _selectedPageIds.Clear();
+            }
+
+            UpdateCounters();
             MessageBox.Show(this, $"Error al extraer imágenes: {ex.Message}", errorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
@@ -848,7 +855,7 @@ public sealed class MainForm : Form
 
     private void DeletePages(IReadOnlyList<Guid> pageIds)
     {
-        if (pageIds.Count == 0 || _pages.Count == 0)
+        if (pageIds.Count == 0 || _pages.Count == 0 || UseWaitCursor)
             return;
 
         var ids = pageIds.Where(id => _pages.Any(p => p.Id == id)).Distinct().ToList();
@@ -943,7 +950,7 @@ public sealed class MainForm : Form
 
     private void RotateSelected(int delta)
     {
-        if (_selectedPageIds.Count == 0)
+        if (_selectedPageIds.Count == 0 || UseWaitCursor)
             return;
 
         foreach (var pageId in _selectedPageIds)
@@ -1006,11 +1013,15 @@ public sealed class MainForm : Form
         _imageCountLabel.Text = _pages.Count == 1 ? "1 página" : $"{_pages.Count} páginas";
     }
 
+    private int NextLoadOrder => _pages.Count == 0 ? 0 : _pages.Max(p => p.LoadOrder) + 1;
+
     private IEnumerable<DocumentType> ActiveTypes() =>
         _settings.DocumentTypes.Where(t => t.Active).OrderBy(t => t.SortOrder);
 
     private void ReloadTypeButtons()
     {
+        foreach (var oldRow in _typeButtonsPanel.Controls.Cast<Control>().ToList())
+            oldRow.Dispose();
         _typeButtonsPanel.Controls.Clear();
         _typeToolTip.RemoveAll();
 
@@ -1078,7 +1089,7 @@ public sealed class MainForm : Form
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (_pages.Count == 0) return;
+        if (_pages.Count == 0 || _splitSize.ContainsFocus) return;
         var ordered = _pages.OrderBy(p => p.LoadOrder).ToList();
         var index = ordered.FindIndex(p => p.Id == _focusPageId);
         if (index < 0) index = 0;

@@ -47,6 +47,15 @@ public class MainFormTests
         var thumbnails = Ui.Field<ThumbnailPanel>(form, "_thumbnails");
         var settings = Ui.Field<AppSettings>(form, "_settings");
         var (fev, hev) = (settings.DocumentTypes[0], settings.DocumentTypes[1]);
+
+        // A page that fails to render leaves the count and the focus as they were.
+        using (new DialogDriver().Message(DialogResult.OK))
+        {
+            await Ui.CallAsync(form, "IntegrateLoadedPagesAsync", new List<PageItem> { new() { SourcePath = "falta.pdf", PageNumber = 1, LoadOrder = 0 } }, "", "", "");
+        }
+
+        Assert.Equal("0 páginas", Ui.Field<Label>(form, "_imageCountLabel").Text);
+        Assert.Null(Ui.Field<Guid?>(form, "_focusPageId"));
         using var driver = new DialogDriver()
             .On<Form>(f => ChooseFile(f, first))
             .On<Form>(f => ChooseFile(f, second));
@@ -82,6 +91,19 @@ public class MainFormTests
         Ui.Call(form, "OnKeyDown", new KeyEventArgs(Keys.R | Keys.Shift));
         Assert.Equal([270, 270, 0], pages.Select(p => p.Rotation));
 
+        // While the form is busy (loading, scanning, processing), R and Supr leave the pages alone.
+        Ui.Call(form, "SetBusy", true);
+        Ui.Call(form, "OnKeyDown", new KeyEventArgs(Keys.R));
+        Ui.Call(form, "OnKeyDown", new KeyEventArgs(Keys.Delete));
+        Ui.Call(form, "SetBusy", false);
+        Assert.Equal([270, 270, 0], pages.Select(p => p.Rotation));
+
+        // The arrow keys belong to the MB field while it has the focus.
+        Ui.Field<NumericUpDown>(form, "_splitSize").Focus();
+        Ui.Call(form, "OnKeyDown", new KeyEventArgs(Keys.Right));
+        Assert.Equal(900, PreviewSize(form).Height);
+        thumbnails.Focus();
+
         // Arrow keys move the focus; the zoom bar zooms.
         Ui.Call(form, "OnKeyDown", new KeyEventArgs(Keys.Right));
         Assert.InRange(PreviewSize(form).Height, 1890, 1900);
@@ -114,6 +136,8 @@ public class MainFormTests
                 Ui.Field<TextBox>(f, "_prefix").Text = "FE-100";
                 Ui.Field<TextBox>(f, "_outputFolder").Text = _folder;
                 f.AcceptButton!.PerformClick();
+                Assert.Equal($"Destino: {_folder}\\FE-100\\", Ui.Field<Label>(f, "_previewPath").Text);
+                Assert.Equal(BorderStyle.None, Ui.Field<TextBox>(f, "_prefix").BorderStyle);
             })
             .Message(DialogResult.No);
         Ui.Find<Button>(form, "Procesar").PerformClick();
@@ -126,6 +150,31 @@ public class MainFormTests
         Assert.Empty(pages);
         Assert.Empty(Ui.Field<List<PageItem>>(thumbnails, "_pages"));
         Assert.False(Ui.Field<ZoomablePreview>(form, "_preview").HasImage);
+        form.Close();
+    });
+
+    [Fact]
+    public void PagesLoadedAfterDeletingEarlierOnes_ComeAfterThePagesLeft() => UiThread.Run(async () =>
+    {
+        var first = TestFiles.Pdf(_folder, "a.pdf", [595, 500, 400]);
+        var second = TestFiles.Pdf(_folder, "b.pdf", [300]);
+        var form = await ShowMainForm();
+        var thumbnails = Ui.Field<ThumbnailPanel>(form, "_thumbnails");
+        using var driver = new DialogDriver()
+            .On<Form>(f => ChooseFile(f, first))
+            .Message(DialogResult.Yes)
+            .On<Form>(f => ChooseFile(f, second));
+
+        Ui.Find<Button>(form, "Cargar PDF").PerformClick();
+        await Ui.WaitUntil(() => Ui.Find<Button>(form, "Cargar PDF").Enabled);
+        var tile = thumbnails.TileBounds(1);
+        thumbnails.HandleMouseDown(new MouseEventArgs(MouseButtons.Left, 1, tile.X + 60, tile.Y + 60, 0), Keys.Shift);
+        Ui.Call(form, "OnKeyDown", new KeyEventArgs(Keys.Delete));
+        Ui.Find<Button>(form, "Cargar PDF").PerformClick();
+        await Ui.WaitUntil(() => Ui.Find<Button>(form, "Cargar PDF").Enabled);
+
+        var strip = Ui.Field<List<PageItem>>(thumbnails, "_pages");
+        Assert.Equal([(first, 3), (second, 1)], strip.Select(p => (p.SourcePath, p.PageNumber)));
         form.Close();
     });
 }

@@ -48,9 +48,11 @@ public class SettingsFormTests
             Ui.Find<Button>(f, "Guardar cambios").PerformClick();
         });
 
+        var oldRow = Ui.Field<FlowLayoutPanel>(form, "_typeButtonsPanel").Controls[0];
         Ui.Find<Button>(form, "Configuración").PerformClick();
 
         Assert.True(driver.Done);
+        Assert.True(oldRow.IsDisposed);
         var saved = new SettingsStore().Load();
         var names = saved.DocumentTypes.Select(t => t.Name).ToList();
         Assert.Equal(["HEV", "EPI"], names.Take(2));

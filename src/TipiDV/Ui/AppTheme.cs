@@ -105,10 +105,10 @@ internal static class AppTheme
             Height = height,
             Dock = DockStyle.Top,
         };
+        StyleInput(textBox);
         textBox.BorderStyle = BorderStyle.None;
         textBox.Dock = DockStyle.Fill;
         textBox.Margin = Padding.Empty;
-        StyleInput(textBox);
         shell.Controls.Add(textBox);
         return shell;
     }

@@ -49,6 +49,7 @@ internal sealed class ExportDialogForm : Form
         btnBrowse.Click += (_, _) => BrowseFolder();
 
         _outputFolder.Text = PathExpander.Expand(defaultOutputFolder);
+        _outputFolder.TextChanged += (_, _) => UpdatePreviewPath();
         var folderWrap = AppTheme.WrapInput(_outputFolder);
 
         var folderRow = new TableLayoutPanel
