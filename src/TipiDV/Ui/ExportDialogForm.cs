@@ -152,7 +152,6 @@ internal sealed class ExportDialogForm : Form
         if (dialog.ShowDialog(this) == DialogResult.OK)
         {
             _outputFolder.Text = dialog.SelectedPath;
-            UpdatePreviewPath();
         }
     }
 
